@@ -21,7 +21,7 @@ namespace Melmedex.Artemis.Proxy.Dalbero.Mapping
         /// <summary>
         /// Provides a list of matched coordinates and their original Ids.
         /// </summary>
-        IReadOnlyList<(Vector3, uint)> MappedCoords { get; }
+        IReadOnlyList<(Vector3 coord, uint index)> MappedCoords { get; }
 
         /// <summary>
         /// Notifies this object of a match.

@@ -23,7 +23,7 @@ namespace Melmedex.Artemis.Proxy.Dalbero.Mapping.Primitive
 
             return (bodies3d: t.Select(t => t.body).ToList(), t.Select(t => new CreateGeometryPrimitiveRequest
             {
-                Parent = $"projects/{project.Name}/geometry",
+                Parent = $"{project.Name}/geometry",
                 Type = t.body is IShellBodyView
                                ? GeometryPrimitive.Types.PrimitiveType.TriangleMesh
                                : GeometryPrimitive.Types.PrimitiveType.Composite,

@@ -5,7 +5,7 @@ using Melmedex.Artemis.Proxy.Dalbero.Export.Interop;
 using Melmedex.JIDL.Runtime.InteropServices;
 using Melmedex.JIDL.Runtime.InteropServices.Generation.Base;
 using DSPartMgr = Melmedex.JIDL.Common.Interop.DSPartMgr;
-using Interop = Melmedex.JIDL.Common.Interop;
+using JidlInterop = Melmedex.JIDL.Common.Interop;
 using System.Collections.Generic;
 using System;
 
@@ -38,7 +38,7 @@ namespace Melmedex.Artemis.Proxy.Dalbero.Export
             }
 
             var partMgr = AnsCommonInterop.GetComObject<DSPartMgr.IPmPartMgr>(partPtr);
-            partMgr.SaveToFile(filename, 0, (Interop.DSPartMgrTypes.eEntityState)1);
+            partMgr.SaveToFile(filename, 0, (JidlInterop.DSPartMgrTypes.eEntityState)1);
         }
 
         public void WriteSat(string filename, uint acisVersion, eExportType exportFormat, double outputUnit, int exportStructure)
@@ -60,7 +60,7 @@ namespace Melmedex.Artemis.Proxy.Dalbero.Export
             partMgr.SetPref((DSPartMgr.ePrefType)15, Variant.Create(""));
             partMgr.SetPref((DSPartMgr.ePrefType)22, Variant.Create(true));
 
-            Interop.PMExporter.IBrExport exporter = AnsCommonInterop.CreateComObject<Interop.PMExporter.PMEXPORTERLib.BrExport>();
+            JidlInterop.PMExporter.IBrExport exporter = AnsCommonInterop.CreateComObject<JidlInterop.PMExporter.PMEXPORTERLib.BrExport>();
 
             exporter.Healing = 0;
             exporter.AutoHealing = 0;
@@ -85,7 +85,7 @@ namespace Melmedex.Artemis.Proxy.Dalbero.Export
 
                     if (exportFormat == eExportType.ParasolidBinary)
                     {
-                        exporter.FileFormat = (Interop.exportTypes.eXpFileFormat)1;
+                        exporter.FileFormat = (JidlInterop.exportTypes.eXpFileFormat)1;
                     }
                     break;
             }
@@ -94,7 +94,7 @@ namespace Melmedex.Artemis.Proxy.Dalbero.Export
             {
                 // Only single assembly export supported.
                 exporter.ExportAssembly((IUnknown)partMgr.Assemblies[1],
-                    (Interop.exportTypes.eXpExpOut)4,
+                    (JidlInterop.exportTypes.eXpExpOut)4,
                     outputUnit);
             }
             catch (Exception e)

@@ -1,4 +1,4 @@
-using Melmedex.Api.Fdtd.V0.FdtdSolver.Types;
+using static Melmedex.Api.Fdtd.V0.FdtdSolver.Types;
 using Melmedex.Artemis.Simulation.Contracts.Data.Enums;
 
 namespace Melmedex.Artemis.Proxy.Dalbero.Util

@@ -42,6 +42,7 @@ using Melmedex.Artemis.Module.Contracts;
 using Melmedex.Artemis.Proxy.Dalbero.Handlers.Operations;
 using Melmedex.Artemis.Proxy.Contracts.Handlers.Operations;
 using Google.Protobuf.Collections;
+using OperationScope = Melmedex.Artemis.Module.Contracts.Attributes.OperationScope;
 
 namespace Melmedex.Artemis.Proxy.Dalbero.Handlers.Operations
 {
@@ -191,7 +192,7 @@ namespace Melmedex.Artemis.Proxy.Dalbero.Handlers.Operations
 
                 // The dictionary returned from send contains the reference to the body
                 // created inside the Dalbero file.
-                var _ = (await writer.Send(instance.Client, instance.Project)).ToDictionary(k => k.body.Reference.Id, k => k.primitive);
+                var _ = (await writer.Send(instance.Client, instance.Project)).ToDictionary(k => k.View.Reference.Id, k => k.Primitive);
 
                 // Transfer refinement control
                 var allRefinement = Context.MeshWorkspace?.Definitions.Values

@@ -44,7 +44,7 @@ namespace Melmedex.Artemis.Proxy.Dalbero.Export
             // Currently we only allow edges as reference geometry.
             _geometryView.TryGetLocationView(_portDto.Location, out var topologyViews);
             var edge = topologyViews.OfType<IEdgeView>().Last();
-            _ = new LocationBlock(new List<ITopologyView>() { edge }, _geometryView).InjectFieldsInto(boundaryBlock);
+            new LocationBlock(new List<ITopologyView>() { edge }, _geometryView).InjectFieldsInto(boundaryBlock);
 
             block.Add(boundaryBlock);
 

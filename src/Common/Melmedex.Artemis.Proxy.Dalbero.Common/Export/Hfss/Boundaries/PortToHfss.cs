@@ -91,7 +91,7 @@ namespace Melmedex.Artemis.Proxy.Dalbero.Export
                 Simulation.Contracts.Data.Objects.Physics.Electromagnetic.BoundaryConditions.Port.PortType.Mode => _portDto.Location2,
                 _ => throw new System.Runtime.CompilerServices.SwitchExpressionException(this._portDto.PortBehavior)
             };
-            _ = new LocationBlock(terminalLocation, _geometryView).InjectFieldsInto(boundaryBlock);
+            new LocationBlock(terminalLocation, _geometryView).InjectFieldsInto(boundaryBlock);
 
             block.Add(boundaryBlock);
 

@@ -41,7 +41,7 @@ namespace Melmedex.Artemis.Proxy.Dalbero.Export
             boundaryBlock.Add("TerminalResistance", _portDto.RealImpedance.Value + terminalResistanceUnitString);
 
             var edge = _geometryView.GetLocationView(this._portDto.Location).OfType<IEdgeView>().First();
-            _ = new LocationBlock(new List<ITopologyView>() { edge }, _geometryView).InjectFieldsInto(boundaryBlock);
+            new LocationBlock(new List<ITopologyView>() { edge }, _geometryView).InjectFieldsInto(boundaryBlock);
 
             block.Add(boundaryBlock);
 

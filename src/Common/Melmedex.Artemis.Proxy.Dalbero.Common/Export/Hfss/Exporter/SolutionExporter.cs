@@ -32,11 +32,11 @@ namespace Melmedex.Artemis.Proxy.Dalbero.Export
                 sourceEntry["Terminated"] = false;
 
                 var voltageUnitString = string.Empty;
-                Export.Utility.HfssUnitStringManager.GetHfssUnitString(port.Magnitude.Unit, ref voltageUnitString);
+                HfssUnitStringManager.GetHfssUnitString(port.Magnitude.Unit, ref voltageUnitString);
                 sourceEntry["Magnitude"] = "'" + port.Magnitude.Value + voltageUnitString + "'";
 
                 var phaseUnitString = string.Empty;
-                Export.Utility.HfssUnitStringManager.GetHfssUnitString(port.Phase.Unit, ref phaseUnitString);
+                HfssUnitStringManager.GetHfssUnitString(port.Phase.Unit, ref phaseUnitString);
                 sourceEntry["Phase"] = "'" + port.Phase.Value + phaseUnitString + "'";
 
                 solutions.AddDictionary("SourceEntry", sourceEntry);
@@ -48,7 +48,7 @@ namespace Melmedex.Artemis.Proxy.Dalbero.Export
                 terminalEntry["Terminated"] = false;
 
                 var resistanceUnitString = string.Empty;
-                Export.Utility.HfssUnitStringManager.GetHfssUnitString(port.RealImpedance.Unit, ref resistanceUnitString);
+                HfssUnitStringManager.GetHfssUnitString(port.RealImpedance.Unit, ref resistanceUnitString);
                 terminalEntry["Resistance"] = "'" + port.RealImpedance.Value + resistanceUnitString + "'";
 
                 terminalEntry["Reactance"] = "'0ohm'";

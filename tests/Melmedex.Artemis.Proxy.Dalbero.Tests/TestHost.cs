@@ -1,0 +1,59 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using DalberoHost;
+using Melmedex.Artemis.Data.Contracts.State.Operations.Outputs;
+using Melmedex.Artemis.Hosting;
+using Melmedex.Artemis.Mesh.Data.Contracts.Views;
+using Melmedex.Artemis.Module.Contracts.Handlers.Operations;
+using Melmedex.Artemis.Proxy.Dalbero.Grpc;
+using Melmedex.Artemis.Proxy.Dalbero.Providers;
+using Melmedex.Artemis.Proxy.Module.Contracts.Contexts;
+using Melmedex.Artemis.Proxy.Module.Contracts.Handlers.Initialization;
+using Melmedex.Artemis.Simulation.Contracts.Data.Operations;
+using Melmedex.Artemis.Simulation.Contracts.Data.Simulation;
+
+namespace Melmedex.Artemis.Proxy.Dalbero.Tests
+{
+    /// <summary>The platform's part for a test: the module loaded into a host over a folder of its own.</summary>
+    internal sealed class TestHost : IDisposable
+    {
+        private readonly string _directory = Path.Combine(Path.GetTempPath(), "dalbero-tests", Guid.NewGuid().ToString("N"));
+
+        public TestHost(IDictionary<string, string> configuration = null)
+        {
+            if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable(FdtdServer.ServerPathVariable)))
+            {
+                Environment.SetEnvironmentVariable(FdtdServer.ServerPathVariable, Path.Combine(AppContext.BaseDirectory, "Dalbero.Server"));
+            }
+
+            Host = new ModuleHost(_directory, new DalberoProxyProvider(), configuration ?? new Dictionary<string, string>());
+        }
+
+        public ModuleHost Host { get; }
+
+        public SmallModel Model(double sheetConductivity = 5.8e7) =>
+            new(Host.Get<ISettingInitializationHandler>().GenerateDefaultSettings(new ElectromagneticSimulationOptions.Static()), sheetConductivity);
+
+        public SolveContext SolveContext(SmallModel model, IMeshView mesh = null) => new()
+        {
+            Logger = Host.Logger,
+            Simulation = model.Simulation,
+            Geometry = model.Geometry,
+            OutputDirectory = Host.Files.CreateRoot(),
+            MeshWorkspace = model.MeshWorkspace,
+            Mesh = mesh,
+        };
+
+        public async Task<SolveOperationOutput> Solve(SolveContext context, IOperationRuntime runtime = null) =>
+            (SolveOperationOutput)await Host.Execute(new SolveOperation(), context).Start(runtime ?? new OperationRuntime());
+
+        public void Dispose()
+        {
+            Host.Dispose();
+            Directory.Delete(_directory, true);
+        }
+    }
+}
