@@ -7,6 +7,7 @@ using DalberoHost;
 using Melmedex.Artemis.Data.Contracts.State.Operations.Outputs;
 using Melmedex.Artemis.Hosting;
 using Melmedex.Artemis.Mesh.Data.Contracts.Views;
+using Melmedex.Artemis.Module.Contracts;
 using Melmedex.Artemis.Module.Contracts.Handlers.Operations;
 using Melmedex.Artemis.Proxy.Dalbero.Grpc;
 using Melmedex.Artemis.Proxy.Dalbero.Providers;
@@ -21,6 +22,7 @@ namespace Melmedex.Artemis.Proxy.Dalbero.Tests
     internal sealed class TestHost : IDisposable
     {
         private readonly string _directory = Path.Combine(Path.GetTempPath(), "dalbero-tests", Guid.NewGuid().ToString("N"));
+        private readonly IDictionary<string, string> _configuration;
 
         public TestHost(IDictionary<string, string> configuration = null)
         {
@@ -29,10 +31,21 @@ namespace Melmedex.Artemis.Proxy.Dalbero.Tests
                 Environment.SetEnvironmentVariable(FdtdServer.ServerPathVariable, Path.Combine(AppContext.BaseDirectory, "Dalbero.Server"));
             }
 
-            Host = new ModuleHost(_directory, new DalberoProxyProvider(), configuration ?? new Dictionary<string, string>());
+            _configuration = configuration ?? new Dictionary<string, string>();
+            Host = new ModuleHost(_directory, new DalberoProxyProvider(), _configuration);
         }
 
-        public ModuleHost Host { get; }
+        public ModuleHost Host { get; private set; }
+
+        /// <summary>Unloads the module and loads it again over the same folder, as a restarted platform does.</summary>
+        public void Reopen()
+        {
+            Host.Dispose();
+            Host = new ModuleHost(_directory, new DalberoProxyProvider(), _configuration);
+        }
+
+        public string PersistedFolder(Guid operationId) =>
+            Host.Files.TryGetPersistedDirectory(operationId, DalberoProxyProvider.PersistenceKey, out var folder) ? folder.Path : null;
 
         public SmallModel Model(double sheetConductivity = 5.8e7) =>
             new(Host.Get<ISettingInitializationHandler>().GenerateDefaultSettings(new ElectromagneticSimulationOptions.Static()), sheetConductivity);
@@ -47,13 +60,18 @@ namespace Melmedex.Artemis.Proxy.Dalbero.Tests
             Mesh = mesh,
         };
 
-        public async Task<SolveOperationOutput> Solve(SolveContext context, IOperationRuntime runtime = null) =>
-            (SolveOperationOutput)await Host.Execute(new SolveOperation(), context).Start(runtime ?? new OperationRuntime());
+        public static async Task<T> Run<T>(IOperation operation, IOperationRuntime runtime = null) where T : OperationOutput =>
+            (T)await operation.Start(runtime ?? new OperationRuntime());
+
+        public Task<SolveOperationOutput> Solve(SolveContext context) => Run<SolveOperationOutput>(Host.Execute(new SolveOperation(), context));
 
         public void Dispose()
         {
             Host.Dispose();
-            Directory.Delete(_directory, true);
+            if (Directory.Exists(_directory))
+            {
+                Directory.Delete(_directory, true);
+            }
         }
     }
 }
