@@ -63,11 +63,6 @@ namespace Melmedex.Artemis.Proxy.Dalbero.Grpc
         /// <inheritdoc />
         public void Dispose()
         {
-            if (_channel.IsCompletedSuccessfully)
-            {
-                _channel.Result.ShutdownAsync().Wait();
-            }
-
             if (!_process.HasExited)
             {
                 _process.Kill(entireProcessTree: true);
@@ -75,6 +70,12 @@ namespace Melmedex.Artemis.Proxy.Dalbero.Grpc
 
             _process.WaitForExit();
             _process.Dispose();
+
+            // Grpc.Core can take seconds to release its environment after the last channel; the process is gone already.
+            if (_channel.IsCompletedSuccessfully)
+            {
+                _ = _channel.Result.ShutdownAsync();
+            }
         }
 
         private async Task<Channel> ConnectAsync()
