@@ -5,7 +5,9 @@ using Melmedex.Artemis.Contracts.Data.Settings;
 using Melmedex.Artemis.Data.Contracts.Views;
 using Melmedex.Artemis.Geometry.Data.Contracts.Components;
 using Melmedex.Artemis.Geometry.Data.Contracts.Views;
+using Melmedex.Artemis.Hosting;
 using Melmedex.Artemis.Mesh.Data.Contracts.Views;
+using Melmedex.Artemis.Proxy.Module.Contracts.Contexts;
 using Melmedex.Artemis.Simulation.Contracts.Data.Core.Locations;
 using Melmedex.Artemis.Simulation.Contracts.Data.Core.Numeric.Values;
 using Melmedex.Artemis.Simulation.Contracts.Data.Core.Units;
@@ -74,6 +76,17 @@ namespace DalberoHost
         public FidelityRefinement Refinement { get; }
 
         public IMeshWorkspaceView MeshWorkspace => new MeshWorkspaceView(SolutionFidelity.Moderate, Refinement);
+
+        /// <summary>A context for the solve or the export of this model, with a new output folder of the host's.</summary>
+        public SolveContext SolveContext(ModuleHost host, IMeshView mesh = null) => new()
+        {
+            Logger = host.Logger,
+            Simulation = Simulation,
+            Geometry = Geometry,
+            OutputDirectory = host.Files.CreateRoot(),
+            MeshWorkspace = MeshWorkspace,
+            Mesh = mesh,
+        };
 
         public static ValueAndUnit Value(double value, SIUnitType type, SIUnitPrefix prefix = SIUnitPrefix.None) =>
             new() { Value = value, Unit = new SIUnit { Type = type, Prefix = prefix } };

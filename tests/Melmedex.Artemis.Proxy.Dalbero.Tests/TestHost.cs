@@ -50,15 +50,7 @@ namespace Melmedex.Artemis.Proxy.Dalbero.Tests
         public SmallModel Model(double sheetConductivity = 5.8e7) =>
             new(Host.Get<ISettingInitializationHandler>().GenerateDefaultSettings(new ElectromagneticSimulationOptions.Static()), sheetConductivity);
 
-        public SolveContext SolveContext(SmallModel model, IMeshView mesh = null) => new()
-        {
-            Logger = Host.Logger,
-            Simulation = model.Simulation,
-            Geometry = model.Geometry,
-            OutputDirectory = Host.Files.CreateRoot(),
-            MeshWorkspace = model.MeshWorkspace,
-            Mesh = mesh,
-        };
+        public SolveContext SolveContext(SmallModel model, IMeshView mesh = null) => model.SolveContext(Host, mesh);
 
         public static async Task<T> Run<T>(IOperation operation, IOperationRuntime runtime = null) where T : OperationOutput =>
             (T)await operation.Start(runtime ?? new OperationRuntime());
