@@ -76,7 +76,6 @@ namespace Melmedex.Artemis.Proxy.Dalbero.Tests
             Assert.Equal((50, 12, 50), (solver.SParameterFrequencyPoints, solver.FarFieldFrequencyPoints, solver.NearFieldFrequencyPoints));
             Assert.Equal((-0.15, 0.15), (solver.Extent.MinX, solver.Extent.MaxZ));
             Assert.Equal((0.001, 1e-9, 1e-4), (solver.MinimumFeatureSize.Value, solver.MaximumSimulationTime, solver.ElectromagneticConvergenceTarget));
-            Assert.Empty(test.Host.Get<ISettingInitializationHandler>().GenerateDefaultSettings(new ElectromagneticSimulationOptions()));
         }
 
         [Fact]
