@@ -266,9 +266,12 @@ namespace Dalbero.Server
 
         private Empty Remove<T>(string name, Func<ProjectFile, MapField<string, T>> entities)
         {
-            Find(name, null, entities);
             var (project, key) = Find(name, null);
-            entities(project).Remove(key);
+            if (!entities(project).Remove(key))
+            {
+                throw NotFound(name);
+            }
+
             foreach (var matrix in project.Doubles.Keys.Concat(project.Longs.Keys).Where(k => k.StartsWith(key + "/")).ToList())
             {
                 project.Doubles.Remove(matrix);
