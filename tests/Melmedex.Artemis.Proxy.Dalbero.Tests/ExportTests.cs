@@ -28,7 +28,9 @@ namespace Melmedex.Artemis.Proxy.Dalbero.Tests
         {
             using var test = new TestHost();
             var model = test.Model(sheetConductivity);
+            model.Port.Magnitude.Value = 1.5;
             var path = Path.Combine(Path.GetTempPath(), $"{Guid.NewGuid():N}.aedt");
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
 
             await TestHost.Run<SaveSolverInputFileOperationOutput>(test.Host.Execute(new SaveSolveInputFileOperation { Path = path }, test.SolveContext(model)));
 
@@ -38,7 +40,7 @@ namespace Melmedex.Artemis.Proxy.Dalbero.Tests
             File.Delete(Path.ChangeExtension(path, ".sat"));
             Assert.Contains($"GeometryFilePath='{Path.GetFileNameWithoutExtension(path)}.sat'", text);
             Assert.Equal(new[] { model.Box, model.Sheet, model.PortSheet }.Select(b => $"body {b.Reference.Id}"), geometry.Skip(1));
-            Assert.Matches(@"\$begin 'DrivenOptions'(.|\n)*OpFreq='1.25GHz'", text);
+            Assert.Matches(@"\$begin 'DrivenOptions'(.|\n)*OpFreq='1\.25GHz'", text);
             Assert.Contains("$begin 'DatasetDefinitions'", text);
             Assert.Matches(@"\$begin 'Material1'\s*permeability=1\s*permittivity=4.4\s*conductivity=0\s", text);
             Assert.Matches($@"\$begin 'OneMaterial'\s*Name='Material1'\s*PartCSID=\d+\s*IDs\({model.Box.Reference.Id}\)", text);
@@ -47,18 +49,24 @@ namespace Melmedex.Artemis.Proxy.Dalbero.Tests
             Assert.Matches(@"\$begin 'CircuitPort\d+'(.|\n)*Impedance='50ohm'", text);
             Assert.Matches($@"\$begin '{sheetBoundary}\d+'(.|\n)*{model.Sheet.Reference.Id}", text);
             Assert.Matches(@"\$begin 'Setup1'(.|\n)*\$begin 'SParamSweep'(.|\n)*RangeCount=50(.|\n)*\$begin 'FieldSweep'(.|\n)*RangeCount=12", text);
-            Assert.Matches(@"SourceEntry\(ID=\d+, Index=0, Terminal=False, Terminated=False, Magnitude='1V', Phase='0deg'\)", text);
+            Assert.Matches(@"SourceEntry\(ID=\d+, Index=0, Terminal=False, Terminated=False, Magnitude='1\.5V', Phase='0deg'\)", text);
         }
 
         [Fact]
-        public async Task ExportFailsWhenTheGeometryHasNoPartManager()
+        public async Task ExportFailsWhenTheGeometryHasNoPartManagerOrCannotBeWritten()
         {
             using var test = new TestHost();
             var model = test.Model();
-            model.Geometry.PartManager = null;
+            var path = Path.Combine(Path.GetTempPath(), $"{Guid.NewGuid():N}.aedt");
+            Directory.CreateDirectory(Path.ChangeExtension(path, ".sat"));
+            Task Export() => TestHost.Run<SaveSolverInputFileOperationOutput>(test.Host.Execute(new SaveSolveInputFileOperation { Path = path }, test.SolveContext(model)));
 
-            await Assert.ThrowsAsync<InvalidOperationException>(() => TestHost.Run<SaveSolverInputFileOperationOutput>(
-                test.Host.Execute(new SaveSolveInputFileOperation { Path = Path.Combine(Path.GetTempPath(), "none.aedt") }, test.SolveContext(model))));
+            await Assert.ThrowsAsync<UnauthorizedAccessException>(Export);
+            Directory.Delete(Path.ChangeExtension(path, ".sat"));
+            Assert.False(File.Exists(path));
+
+            model.Geometry.PartManager = null;
+            await Assert.ThrowsAsync<InvalidOperationException>(Export);
         }
 
         [Fact]
@@ -110,22 +118,22 @@ namespace Melmedex.Artemis.Proxy.Dalbero.Tests
         }
 
         [Fact]
-        public void TemperatureAndResistivityTablesBecomeDatasetsAndThermalModifiers()
+        public void FrequencyTablesBecomeDatasetsAndTemperatureTablesThermalModifiers()
         {
             using var test = new TestHost();
             var model = test.Model();
             var permittivity = model.Dielectric.SolidProperties.OfType<MaterialElectricalPermittivity>().Single();
             permittivity.ElectricalPermittivity = new DictionaryTable { Entries = { [300] = 4, [400] = 5 }, KeyUnit = new SIUnit { Type = SIUnitType.Temperature } };
             var permeability = model.Dielectric.SolidProperties.OfType<MaterialElectricalPermeability>().Single();
-            permeability.ElectricalPermeability = new DictionaryTable { Entries = { [300] = 2, [350] = 3 }, KeyUnit = new SIUnit { Type = SIUnitType.ElectricalResistivity } };
+            permeability.ElectricalPermeability = new DictionaryTable { Entries = { [300] = 2, [350] = 3 }, KeyUnit = new SIUnit { Type = SIUnitType.Frequency } };
 
             var text = string.Concat(new MaterialExporter(model.Simulation, model.Geometry, new HfssDtoIdManager()).Export().Select(b => b.ToString()));
 
-            Assert.Matches(@"\$begin '\$ds0'\s*ID=0\s*\$begin 'Coordinates'\s*\$begin 'Coordinate'\s*X=26.85\d*\s*Y=1\s*\$end 'Coordinate'\s*\$begin 'Coordinate'\s*X=76.85\d*\s*Y=1.5\s", text);
-            Assert.Matches(@"\$begin '\$ds1'\s*ID=1\s*\$begin 'Coordinates'\s*\$begin 'Coordinate'\s*X=300\s*Y=4\s", text);
-            Assert.Contains("permittivity='pwl($ds1,Freq)'", text);
-            Assert.Contains("permeability=2", text);
-            Assert.Matches(@"\$begin 'one_thermal_modifier'\s*'Property:'='permeability'\s*'Index:'=0\s*prop_modifier='thermal_modifier'\s*use_free_form=true\s*free_form_value='pwl\(\$ds0,Temp\)'", text);
+            Assert.Matches(@"\$begin '\$ds0'\s*ID=0\s*\$begin 'Coordinates'\s*\$begin 'Coordinate'\s*X=300\s*Y=2\s", text);
+            Assert.Contains("permeability='pwl($ds0,Freq)'", text);
+            Assert.Matches(@"\$begin '\$ds1'\s*ID=1\s*\$begin 'Coordinates'\s*\$begin 'Coordinate'\s*X=26.85\d*\s*Y=1\s*\$end 'Coordinate'\s*\$begin 'Coordinate'\s*X=126.85\d*\s*Y=1.25\s", text);
+            Assert.Contains("permittivity=4", text);
+            Assert.Matches(@"\$begin 'one_thermal_modifier'\s*'Property:'='permittivity'\s*'Index:'=0\s*prop_modifier='thermal_modifier'\s*use_free_form=true\s*free_form_value='pwl\(\$ds1,Temp\)'", text);
         }
 
         [Fact]

@@ -19,6 +19,7 @@ namespace Melmedex.Artemis.Proxy.Dalbero.Tests
         public void MakeInterpolatedFillsAValueAndInterpolatesATableInTheRequestedUnits()
         {
             Assert.Equal(new[] { 4.4, 4.4 }, Value(4.4, SIUnitType.Dimensionless).MakeInterpolated(new[] { 1e9, 2e9 }, Hertz, Scalar));
+            Assert.Equal(new[] { 2e3 }, Value(2, SIUnitType.Siemens, SIUnitPrefix.k).MakeInterpolated(new[] { 1e9 }, Hertz, new SIUnit { Type = SIUnitType.Siemens }));
 
             var table = new DictionaryTable
             {

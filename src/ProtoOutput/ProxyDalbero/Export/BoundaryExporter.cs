@@ -58,7 +58,8 @@ namespace Melmedex.Artemis.Proxy.Dalbero.Export
             ISet<ITopologyView> views = null;
             foreach (var e in physicsConditions.OfType<MaterialAssignment>())
             {
-                _geometryView.TryGetLocationView(e.Location, _simulationView, out views);
+                if (!_geometryView.TryGetLocationView(e.Location, _simulationView, out views))
+                    continue;
                 foreach (var v in views.OfType<IShellBodyView>())
                 {
                     if ((_simulationView.AuxiliaryDefinitions[e.MaterialId] as IDtoObjectView<AuxiliaryDefinitionDto>)?.BaseDefinition is MaterialDefinition materialDefinition)

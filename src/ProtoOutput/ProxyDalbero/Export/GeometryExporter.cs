@@ -100,6 +100,7 @@ namespace Melmedex.Artemis.Proxy.Dalbero.Export
             catch (Exception e)
             {
                 System.Diagnostics.Trace.WriteLine("ERROR: Export Exception: \n" + e.ToString());
+                throw;
             }
         }
 

@@ -272,8 +272,19 @@ internal class DalberoInstance : IDalberoInstance
         var client = new FdtdService.FdtdServiceClient(channel);
 
         // Start up second server instance for doing exports for solver
-        var engineServer = new FdtdServer(loggerFactory.CreateLogger<IFdtdServer>(), serverLaunchArgs with { ServerType = FdtdServerType.ExportData });
-        var engineChannel = await engineServer.GetChannel();
+        FdtdServer engineServer = null;
+        Channel engineChannel;
+        try
+        {
+            engineServer = new FdtdServer(loggerFactory.CreateLogger<IFdtdServer>(), serverLaunchArgs with { ServerType = FdtdServerType.ExportData });
+            engineChannel = await engineServer.GetChannel();
+        }
+        catch
+        {
+            engineServer?.Dispose();
+            server.Dispose();
+            throw;
+        }
         var engineClient = new FdtdEngineService.FdtdEngineServiceClient(engineChannel);
 
         try

@@ -24,7 +24,7 @@ namespace Melmedex.Artemis.Proxy.Dalbero.Mapping
             switch (expression)
             {
                 case ValueAndUnit vau:
-                    Array.Fill(result, vau.Value);
+                    Array.Fill(result, ConvertUnitToExpectedUnit(vau.Value, vau.Unit, requestedValueUnit));
                     break;
                 case DictionaryTable dt:
                     var orderedEntries = dt.Entries.OrderBy(e => e.Key).ToArray();

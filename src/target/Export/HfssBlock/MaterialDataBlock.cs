@@ -145,13 +145,13 @@ namespace Melmedex.Artemis.Proxy.Dalbero.Export.HfssBlock
             {
                 // a parameter with Temperature as the base is required for temperature dependent material props
                 var firstUnit = table.KeyUnit as SIUnit;
-                if (firstUnit.Type == SIUnitType.Temperature)
+                if (firstUnit.Type == SIUnitType.Frequency)
                 {
                     var dependentDs = datasetBlock.AddProjectDataset(table, "Frequency", "Dimensionless");
                     var propertyVal = $"pwl({dependentDs},Freq)";
                     oneBlock.Add(propKeyword, propertyVal);
                 }
-                if(firstUnit.Type == SIUnitType.ElectricalResistivity || firstUnit.Type == SIUnitType.ElectricalConductivity)
+                if(firstUnit.Type == SIUnitType.Temperature || firstUnit.Type == SIUnitType.ElectricalResistivity || firstUnit.Type == SIUnitType.ElectricalConductivity)
                 {
                     var startVal = table.Entries.FirstOrDefault().Value;
                     var newtable = new DictionaryTable();

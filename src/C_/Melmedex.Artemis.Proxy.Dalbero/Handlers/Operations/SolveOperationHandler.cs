@@ -220,7 +220,7 @@ namespace Melmedex.Artemis.Proxy.Dalbero.Handlers.Operations
 
                             await stream.RequestStream.WriteAsync(constraintRequest);
                             await stream.RequestStream.CompleteAsync();
-                            await stream.ResponseHeadersAsync;
+                            await stream;
                         }
                     }
                 }
@@ -348,7 +348,8 @@ namespace Melmedex.Artemis.Proxy.Dalbero.Handlers.Operations
 
                 Context.Logger.LogInformation("Cancelling dalbero operations.");
 
-                if (!Task.WaitAll(operationTasks.ToArray(), TimeSpan.FromSeconds(35)))
+                var cancelled = Task.WhenAll(operationTasks);
+                if (Task.WaitAny(cancelled, Task.Delay(TimeSpan.FromSeconds(35))) != 0 || !cancelled.IsCompletedSuccessfully)
                 {
                     Context.Logger.LogInformation("Dalbero operations did not cancel in time. Killing process(s).");
                     llinstance.Kill();

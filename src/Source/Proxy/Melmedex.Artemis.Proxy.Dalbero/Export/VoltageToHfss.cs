@@ -38,9 +38,12 @@ namespace Melmedex.Artemis.Proxy.Dalbero.Export
             voltageBlock.Add("ParentBndID", -1);
 
             //--  BELOW: Adding points to the voltage boundary, making the Line! --
-            _geometryView.TryGetLocationView(_circuitPortDto.Location, out var selectedTopViews);
+            if (!_geometryView.TryGetLocationView(_circuitPortDto.Location, out var selectedTopViews))
+                return false;
 
             var selectedEdges = selectedTopViews.OfType<IEdgeView>();
+            if (!selectedEdges.Any())
+                return false;
             var edge1 = selectedEdges.First();
             var edge2 = selectedEdges.Last();
             var edge1Sheet = edge1.Bodies.Single();

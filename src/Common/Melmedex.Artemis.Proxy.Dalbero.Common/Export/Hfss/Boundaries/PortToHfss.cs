@@ -63,7 +63,7 @@ namespace Melmedex.Artemis.Proxy.Dalbero.Export
                 if (_portDto.ImaginaryImpedance != null)
                 {
                     Export.Utility.HfssUnitStringManager.GetHfssUnitString(_portDto.ImaginaryImpedance.Unit, ref imaginaryImpedanceUnitString);
-                    boundaryBlock.Add("RenormImp", _portDto.ImaginaryImpedance.Value + imaginaryImpedanceUnitString);
+                    boundaryBlock.Add("RenormImp", GlobalizationUtil.ToStringIC(_portDto.ImaginaryImpedance.Value) + imaginaryImpedanceUnitString);
                 }
                 else
                 {
@@ -83,7 +83,7 @@ namespace Melmedex.Artemis.Proxy.Dalbero.Export
 
             var impedanceUnitString = string.Empty;
             Export.Utility.HfssUnitStringManager.GetHfssUnitString(_portDto.RealImpedance.Unit, ref impedanceUnitString);
-            boundaryBlock.Add("Impedance", _portDto.RealImpedance.Value + impedanceUnitString);
+            boundaryBlock.Add("Impedance", GlobalizationUtil.ToStringIC(_portDto.RealImpedance.Value) + impedanceUnitString);
 
             var terminalLocation = this._portDto.PortBehavior switch
             {

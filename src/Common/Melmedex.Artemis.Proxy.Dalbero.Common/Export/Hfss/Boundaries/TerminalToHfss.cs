@@ -38,7 +38,7 @@ namespace Melmedex.Artemis.Proxy.Dalbero.Export
             boundaryBlock.Add("ParentBndID", _idManager.GetHfssId(_portDto.ObjectId));
             var terminalResistanceUnitString = string.Empty;
             Export.Utility.HfssUnitStringManager.GetHfssUnitString(_portDto.RealImpedance.Unit, ref terminalResistanceUnitString);
-            boundaryBlock.Add("TerminalResistance", _portDto.RealImpedance.Value + terminalResistanceUnitString);
+            boundaryBlock.Add("TerminalResistance", GlobalizationUtil.ToStringIC(_portDto.RealImpedance.Value) + terminalResistanceUnitString);
 
             var edge = _geometryView.GetLocationView(this._portDto.Location).OfType<IEdgeView>().First();
             new LocationBlock(new List<ITopologyView>() { edge }, _geometryView).InjectFieldsInto(boundaryBlock);

@@ -3,6 +3,7 @@ using Melmedex.Artemis.Proxy.Dalbero.Export.HfssBlock;
 using Melmedex.Artemis.Proxy.Dalbero.Export.Utility;
 using Melmedex.Artemis.Simulation.Contracts.Data.Core.Numeric.Values;
 using Melmedex.Artemis.Simulation.Contracts.Data.Settings.Electromagnetic;
+using Melmedex.Artemis.Simulation.Contracts.Data.Util;
 using System.Collections.Generic;
 
 namespace Melmedex.Artemis.Proxy.Dalbero.Export
@@ -25,7 +26,7 @@ namespace Melmedex.Artemis.Proxy.Dalbero.Export
             var settings = _simulationView.GetSetting<ElectromagneticSolverSettings>().Definition;
             var frequencyStart = settings.StartFrequency;
             var frequencyEnd = settings.EndFrequency;
-            var frequency = new ValueAndUnit { Value = (frequencyStart.Value + frequencyEnd.Value) / 2, Unit = frequencyStart.Unit };
+            var frequency = new ValueAndUnit { Value = (frequencyStart.Value + frequencyEnd.ConvertToUnit(frequencyStart.Unit).Value) / 2, Unit = frequencyStart.Unit };
             drivenOptions.Add("OpFreq", HfssExportUtilities.ConvertFrequencyUnit(frequency));
 
             var blocks = new List<Block>() { drivenOptions };

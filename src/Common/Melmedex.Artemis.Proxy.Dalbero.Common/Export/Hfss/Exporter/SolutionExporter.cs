@@ -33,11 +33,11 @@ namespace Melmedex.Artemis.Proxy.Dalbero.Export
 
                 var voltageUnitString = string.Empty;
                 HfssUnitStringManager.GetHfssUnitString(port.Magnitude.Unit, ref voltageUnitString);
-                sourceEntry["Magnitude"] = "'" + port.Magnitude.Value + voltageUnitString + "'";
+                sourceEntry["Magnitude"] = "'" + GlobalizationUtil.ToStringIC(port.Magnitude.Value) + voltageUnitString + "'";
 
                 var phaseUnitString = string.Empty;
                 HfssUnitStringManager.GetHfssUnitString(port.Phase.Unit, ref phaseUnitString);
-                sourceEntry["Phase"] = "'" + port.Phase.Value + phaseUnitString + "'";
+                sourceEntry["Phase"] = "'" + GlobalizationUtil.ToStringIC(port.Phase.Value) + phaseUnitString + "'";
 
                 solutions.AddDictionary("SourceEntry", sourceEntry);
 
@@ -49,7 +49,7 @@ namespace Melmedex.Artemis.Proxy.Dalbero.Export
 
                 var resistanceUnitString = string.Empty;
                 HfssUnitStringManager.GetHfssUnitString(port.RealImpedance.Unit, ref resistanceUnitString);
-                terminalEntry["Resistance"] = "'" + port.RealImpedance.Value + resistanceUnitString + "'";
+                terminalEntry["Resistance"] = "'" + GlobalizationUtil.ToStringIC(port.RealImpedance.Value) + resistanceUnitString + "'";
 
                 terminalEntry["Reactance"] = "'0ohm'";
 

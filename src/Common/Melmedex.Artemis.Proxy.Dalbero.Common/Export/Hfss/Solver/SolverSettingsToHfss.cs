@@ -2,6 +2,7 @@ using Melmedex.Artemis.Proxy.Dalbero.Export.HfssBlock;
 using Melmedex.Artemis.Proxy.Dalbero.Export.Utility;
 using Melmedex.Artemis.Simulation.Contracts.Data.Core.Numeric.Values;
 using Melmedex.Artemis.Simulation.Contracts.Data.Settings.Electromagnetic;
+using Melmedex.Artemis.Simulation.Contracts.Data.Util;
 using Melmedex.Artemis.Simulation.Contracts.Data.Simulation;
 using System;
 using System.Collections.Generic;
@@ -30,7 +31,7 @@ namespace Melmedex.Artemis.Proxy.Dalbero.Export
             setup.Add("SolveType", "Single");
             var frequencyStart = this._solverSettings.StartFrequency;
             var frequencyEnd = this._solverSettings.EndFrequency;
-            var frequency = new ValueAndUnit { Value = (frequencyStart.Value + frequencyEnd.Value) / 2, Unit = frequencyStart.Unit };
+            var frequency = new ValueAndUnit { Value = (frequencyStart.Value + frequencyEnd.ConvertToUnit(frequencyStart.Unit).Value) / 2, Unit = frequencyStart.Unit };
             setup.Add("Frequency", HfssExportUtilities.ConvertFrequencyUnit(frequency));
             setup.Add("MaxDeltaS", 0.01);
             setup.Add("MaximumPasses", 20);

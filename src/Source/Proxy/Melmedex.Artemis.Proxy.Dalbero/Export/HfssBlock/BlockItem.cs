@@ -29,7 +29,7 @@ namespace Melmedex.Artemis.Proxy.Dalbero.Export.HfssBlock
 
             if (type == typeof(int) ||
                 type == typeof(short) ||
-                type == typeof(int) ||
+                type == typeof(uint) ||
                 type == typeof(long) ||
                 type == typeof(double) ||
                 type == typeof(float) ||

@@ -14,7 +14,7 @@ namespace Melmedex.Artemis.Proxy.Dalbero.Export.Utility
                 freqUnit = "GHz";
                 freqValue /= 1e9;
             }
-            return freqValue + freqUnit;
+            return HfssBlock.GlobalizationUtil.ToStringIC(freqValue) + freqUnit;
         }
     }
 }
