@@ -106,9 +106,9 @@ namespace Melmedex.Artemis.Proxy.Dalbero.Export
 
         public IEnumerable<Block> Export()
         {
-            DesktopBlock Geom = new DesktopBlock("MelmedexGeometryFileData");
-            Geom.Add("GeometryFilePath", _satFileName);
-            var ans = new List<Block> { Geom };
+            DesktopBlock geometryBlock = new DesktopBlock("MelmedexGeometryFileData");
+            geometryBlock.Add("GeometryFilePath", _satFileName);
+            var ans = new List<Block> { geometryBlock };
             return ans;
         }
     }

@@ -37,23 +37,23 @@ namespace Melmedex.Artemis.Proxy.Dalbero.Export
             var isModePort = _portDto.PortBehavior is Simulation.Contracts.Data.Objects.Physics.Electromagnetic.BoundaryConditions.Port.PortType.Mode;
 
             var id = _idManager.GetHfssId(_portDto.ObjectId);
-            var boundaryType = _portDto.PortBehavior switch
+            var boundaryName = _portDto.PortBehavior switch
             {
                 Simulation.Contracts.Data.Objects.Physics.Electromagnetic.BoundaryConditions.Port.PortType.Circuit => _circuitPortName,
                 Simulation.Contracts.Data.Objects.Physics.Electromagnetic.BoundaryConditions.Port.PortType.Mode => _modePortName,
                 _ => throw new NotSupportedException($"Port type {_portDto.PortBehavior.GetType()} not supported."),
             };
 
-            var boundaryBlock = new DesktopBlock(boundaryType + id);
+            var boundaryBlock = new DesktopBlock(boundaryName + id);
             boundaryBlock.Add("ID", id);
-            var jsonBoundaryType = _portDto.PortBehavior switch
+            var boundaryType = _portDto.PortBehavior switch
             {
                 Simulation.Contracts.Data.Objects.Physics.Electromagnetic.BoundaryConditions.Port.PortType.Circuit => _circuitPortType,
                 Simulation.Contracts.Data.Objects.Physics.Electromagnetic.BoundaryConditions.Port.PortType.Mode => _modePortType,
                 _ => throw new System.Runtime.CompilerServices.SwitchExpressionException(this._portDto.PortBehavior)
             };
 
-            boundaryBlock.Add("BoundType", jsonBoundaryType);
+            boundaryBlock.Add("BoundType", boundaryType);
             boundaryBlock.Add("IsComponent", false);
             boundaryBlock.Add("ParentBndID", -1);
             if (isCircuitPort)

@@ -171,16 +171,16 @@ internal class DalberoInstance : IDalberoInstance
         var response = await Client.UpdateProjectAsync(
             new() { Name = Project.Name, EngineExportUriPrefix = _projectFilePrefix.ToString() });
 
-        var fspPaths = response.UriList.Select(uri => new Uri(uri)).ToList();
-        if (fspPaths.Count <= 0)
+        var projectUris = response.UriList.Select(uri => new Uri(uri)).ToList();
+        if (projectUris.Count <= 0)
         {
             throw new InvalidOperationException("Dalbero save was not successful, no project URIs were returned");
         }
 
-        UpdateLocalPersistedData(null, null, fspPaths.First());
+        UpdateLocalPersistedData(null, null, projectUris.First());
 
         _logger.LogInformation($"Successfully saved Dalbero instance {Id} to {_projectFilePrefix}");
-        return fspPaths;
+        return projectUris;
     }
 
     /// <inheritdoc/>
@@ -216,7 +216,7 @@ internal class DalberoInstance : IDalberoInstance
         UpdateLocalPersistedData(farfieldAnalysis, nearfieldAnalysis, exportUri);
     }
 
-    private void UpdateLocalPersistedData(FdtdAnalysis farfieldAnalysis, FdtdAnalysis nearfieldAnalysis, Uri fspExportPath)
+    private void UpdateLocalPersistedData(FdtdAnalysis farfieldAnalysis, FdtdAnalysis nearfieldAnalysis, Uri projectFileUri)
     {
         // Update our instance to know what analyses we already have computed, if provided.
         if (farfieldAnalysis is not null)
@@ -237,7 +237,7 @@ internal class DalberoInstance : IDalberoInstance
         var iniPath = GetSaveMetaFilePath(Path.GetDirectoryName(_projectFilePrefix.LocalPath));
         var dataToWrite = new Dictionary<string, string>()
         {
-            { "save", Path.GetFileName(fspExportPath.LocalPath) },
+            { "save", Path.GetFileName(projectFileUri.LocalPath) },
             { "farfieldAnalysis", ProjectFarfieldAnalysisName?[(ProjectFarfieldAnalysisName.LastIndexOf('/') + 1)..] ?? string.Empty },
             { "nearfieldAnalysis", ProjectNearfieldAnalysisName?[(ProjectNearfieldAnalysisName.LastIndexOf('/') + 1)..] ?? string.Empty },
         };

@@ -9,6 +9,6 @@ namespace Melmedex.Artemis.Proxy.Dalbero.Mapping
         /// </summary>
         Material TryGetMaterial(ulong bodyRefId);
 
-        string GetDalberoId(string bodyRefId);
+        string GetDalberoId(string uri);
     }
 }

@@ -15,13 +15,13 @@ namespace Melmedex.Artemis.Proxy.Dalbero.Mapping
     {
         private readonly IGeometryView _geomView;
         private readonly IEnumerable<MaterialAssignment> _assignments;
-        private readonly Func<MaterialAssignment, Material> _maDto2LumMaterial;
+        private readonly Func<MaterialAssignment, Material> _assignmentToDalberoMaterial;
 
-        public MaterialTrackingUtils(IGeometryView geomView, IEnumerable<MaterialAssignment> assignments, Func<MaterialAssignment, Material> maDto2LumMaterial)
+        public MaterialTrackingUtils(IGeometryView geomView, IEnumerable<MaterialAssignment> assignments, Func<MaterialAssignment, Material> assignmentToDalberoMaterial)
         {
             _geomView = geomView;
             _assignments = assignments;
-            _maDto2LumMaterial = maDto2LumMaterial;
+            _assignmentToDalberoMaterial = assignmentToDalberoMaterial;
         }
 
         /// <summary>
@@ -37,7 +37,7 @@ namespace Melmedex.Artemis.Proxy.Dalbero.Mapping
 
                 if (locationViews.OfType<IBodyView>().Any(b => b.Reference.Id == bodyRefId))
                 {
-                    return _maDto2LumMaterial(ma);
+                    return _assignmentToDalberoMaterial(ma);
                 }
             }
 

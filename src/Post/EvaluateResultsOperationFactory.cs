@@ -69,13 +69,13 @@ namespace Melmedex.Artemis.Proxy.Dalbero.Post {
 
             /// <inheritdoc />
             public override async Task<EvaluateResultsOperationOutput> StartOperation(IOperationRuntime runtime) {
-                var bindTopologies = Context.PostWorkspace.Definitions.Select(kvp => kvp.Value.BaseDefinition);
+                var resultDefinitions = Context.PostWorkspace.Definitions.Select(kvp => kvp.Value.BaseDefinition);
                 var output = new EvaluateResultsOperationOutput();
 
                 using (var borrowedInstance = _instanceManager.BorrowInstance(Context.PhysicsDirectory.Id)) {
-                    await ReconfigurePortsAsync(bindTopologies, borrowedInstance);
+                    await ReconfigurePortsAsync(resultDefinitions, borrowedInstance);
 
-                    foreach (var resultDef in bindTopologies) {
+                    foreach (var resultDef in resultDefinitions) {
                         switch (resultDef) {
                             case SParamResult sParam: {
                                 try {
@@ -125,11 +125,11 @@ namespace Melmedex.Artemis.Proxy.Dalbero.Post {
                 return output;
             }
 
-            private async Task ReconfigurePortsAsync(IEnumerable<ResultDefinitionDto>? bindTopologies, BorrowedInstance<IDalberoInstance> borrowedInstance) {
+            private async Task ReconfigurePortsAsync(IEnumerable<ResultDefinitionDto>? resultDefinitions, BorrowedInstance<IDalberoInstance> borrowedInstance) {
                 var enabledPorts = Context.Simulation.PhysicsRegions.Values.Single().PhysicsConditions.Select(p => p.Value.BaseDefinition).OfType<Port>().ToDictionary(p => p.ObjectId, p => (p, (PortReconfiguration?)null));
 
-                if(bindTopologies != null)
-                    foreach (var reconfigurePort in bindTopologies.OfType<PortReconfiguration>()) {
+                if(resultDefinitions != null)
+                    foreach (var reconfigurePort in resultDefinitions.OfType<PortReconfiguration>()) {
                         if(!enabledPorts.TryGetValue(reconfigurePort.Port, out var tuple))
                             throw new InvalidOperationException($"Port {reconfigurePort.Port} targeted by reconfig {reconfigurePort.ObjectId} not found");
                         tuple.Item2 = reconfigurePort;

@@ -29,10 +29,10 @@ namespace Melmedex.Artemis.Proxy.Dalbero.Export.HfssBlock
 
             foreach (MaterialAssignment materialAssignment in physicsConditions.OfType<MaterialAssignment>())
             {
-                var associcatedMaterial = _simulationView.AuxiliaryDefinitions[materialAssignment.MaterialId]?.BaseDefinition as MaterialDefinition;
+                var associatedMaterial = _simulationView.AuxiliaryDefinitions[materialAssignment.MaterialId]?.BaseDefinition as MaterialDefinition;
 
                 // check associated material exists, otherwise skip.
-                if (associcatedMaterial == null)
+                if (associatedMaterial == null)
                     continue;
 
                 //Check location and get all bodies... otherwise skip.
@@ -46,8 +46,8 @@ namespace Melmedex.Artemis.Proxy.Dalbero.Export.HfssBlock
 
                 //--Start Injecting
                 var oneMaterialBlock = new DesktopBlock("OneMaterial");
-                var materialAssigmentId = $"Material{_idManager.GetHfssId(associcatedMaterial.ObjectId)}";
-                oneMaterialBlock.Add("Name", materialAssigmentId);
+                var materialAssignmentId = $"Material{_idManager.GetHfssId(associatedMaterial.ObjectId)}";
+                oneMaterialBlock.Add("Name", materialAssignmentId);
                 oneMaterialBlock.Add("PartCSID", _idManager.GetHfssId(materialAssignment.ReferenceFrame));
                 oneMaterialBlock.AddObjectList("IDs", bodyIds);
                 block.Add(oneMaterialBlock);

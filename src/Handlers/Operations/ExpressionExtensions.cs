@@ -22,8 +22,8 @@ namespace Melmedex.Artemis.Proxy.Dalbero.Handlers.Operations
                 case Simulation.Contracts.Data.Core.Numeric.Tables.DictionaryTable table:
                     if (arr.Length != table.Entries.Count)
                         throw new ArgumentException("Material property array size does not match input table.");
-                    foreach (var (Temperature, Idx) in table.Entries.OrderBy(e => e.Key).Select((Kvp, Idx) => (Kvp.Value, Idx)))
-                        arr[Idx] = Temperature;
+                    foreach (var (value, index) in table.Entries.OrderBy(e => e.Key).Select((entry, index) => (entry.Value, index)))
+                        arr[index] = value;
                     break;
                 default:
                     throw new ArgumentException($"Unexpected expression type, {expr.GetType().Name}.");

@@ -330,7 +330,7 @@ namespace Melmedex.Artemis.Proxy.Dalbero.Handlers.Operations
                 Context.Logger.LogInformation("Executing dalbero abort.");
 
                 var instanceReference = _manager.BorrowInstanceOrDefault(action.TargetOperationId);
-                var llinstance = instanceReference.Instance;
+                var instance = instanceReference.Instance;
 
                 var request = new ListOperationsRequest
                 {
@@ -338,12 +338,12 @@ namespace Melmedex.Artemis.Proxy.Dalbero.Handlers.Operations
                     PageSize = 50,
                 };
 
-                var operations = llinstance.EngineOperations.ListOperations(request);
+                var operations = instance.EngineOperations.ListOperations(request);
 
                 var operationTasks = new List<Task>();
                 foreach (var o in operations.Operations)
                 {
-                    operationTasks.Add(llinstance.EngineOperations.CancelOperationAsync(new CancelOperationRequest { Name = o.Name }).ResponseAsync);
+                    operationTasks.Add(instance.EngineOperations.CancelOperationAsync(new CancelOperationRequest { Name = o.Name }).ResponseAsync);
                 }
 
                 Context.Logger.LogInformation("Cancelling dalbero operations.");
@@ -352,7 +352,7 @@ namespace Melmedex.Artemis.Proxy.Dalbero.Handlers.Operations
                 if (Task.WaitAny(cancelled, Task.Delay(TimeSpan.FromSeconds(35))) != 0 || !cancelled.IsCompletedSuccessfully)
                 {
                     Context.Logger.LogInformation("Dalbero operations did not cancel in time. Killing process(s).");
-                    llinstance.Kill();
+                    instance.Kill();
                 }
                     
                 return Task.FromResult(new OperationActionOutput
