@@ -5,6 +5,7 @@ using Melmedex.Artemis.Mesh.Data.Contracts.Components;
 using Melmedex.Artemis.Mesh.Data.Contracts.Views;
 using Melmedex.Artemis.Module.Contracts.Instances;
 using Melmedex.Artemis.Proxy.Dalbero.Instance.Mesh;
+using Melmedex.Artemis.Proxy.Dalbero.Providers;
 
 namespace Melmedex.Artemis.Proxy.Dalbero.Views
 {
@@ -17,7 +18,7 @@ namespace Melmedex.Artemis.Proxy.Dalbero.Views
 
         public Guid Id => Instance.Id;
 
-        public string ModuleId => "Dalbero";
+        public string ModuleId => DalberoProxyProvider.ModuleIdentifier;
 
         public DalberoMeshView(BorrowedInstance<IDalberoMeshInstance>? borrowedInstance)
         {

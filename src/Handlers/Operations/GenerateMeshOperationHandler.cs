@@ -9,6 +9,7 @@ using Melmedex.Artemis.Mesh.Module.Contracts.Handlers.Operations;
 using Melmedex.Artemis.Module.Contracts.Attributes;
 using Melmedex.Artemis.Module.Contracts.Handlers.Operations;
 using Melmedex.Artemis.Proxy.Dalbero.Instance.Mesh;
+using Melmedex.Artemis.Proxy.Dalbero.Providers;
 using Melmedex.Artemis.Simulation.Contracts.Data.Operations;
 
 #endregion
@@ -16,7 +17,7 @@ using Melmedex.Artemis.Simulation.Contracts.Data.Operations;
 /// <summary>
 /// Handler for generating a mesh using Dalbero.
 /// </summary>
-[Melmedex.Artemis.Module.Contracts.Attributes.OperationScope.RequireModule("Dalbero")]
+[Melmedex.Artemis.Module.Contracts.Attributes.OperationScope.RequireModule(DalberoProxyProvider.ModuleIdentifier)]
 // ReSharper disable once ClassNeverInstantiated.Global
 public class GenerateMeshOperationHandler : Melmedex.Artemis.Mesh.Module.Contracts.Handlers.Operations.MeshOperationHandlers.Generate
 {
