@@ -23,8 +23,7 @@ namespace Melmedex.Artemis.Proxy.Dalbero.Export
             solverSettingConverter.GetDesktopDataModelBlock(desktopSs);
             desktopAb.Add(desktopSs);
 
-            var ans = new List<Block>{desktopAb};
-            return ans;
+            return new List<Block>{desktopAb};
         }
     }
 }

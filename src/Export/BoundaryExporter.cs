@@ -104,8 +104,7 @@ namespace Melmedex.Artemis.Proxy.Dalbero.Export
             }
 
             desktopAb.Add(desktopBl);
-            var ans = new List<Block> { desktopAb };
-            return ans;
+            return new List<Block> { desktopAb };
         }
     }
 }

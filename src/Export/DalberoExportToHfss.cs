@@ -36,11 +36,9 @@ namespace Melmedex.Artemis.Proxy.Dalbero.Export
             int nExportStructureMode = 0;
 
             gs.WriteSat(satNameFull, acisVersion, exportFormat, outputUnit, nExportStructureMode);
-            var geomExportRes = gs.Export();
-            desktopDm.Add(geomExportRes.FirstOrDefault());
+            desktopDm.Add(gs.Export().FirstOrDefault());
 
-            var solutionType = "DrivenTerminal";
-            desktopDm.Add("SolutionType", solutionType);
+            desktopDm.Add("SolutionType", "DrivenTerminal");
 
             var regionExporter = new RegionExporter(_simulationView);
             desktopDm.Add(regionExporter.Export().FirstOrDefault());
@@ -56,18 +54,15 @@ namespace Melmedex.Artemis.Proxy.Dalbero.Export
                 _simulationView,
                 _geometryView,
                 _idManager);
-            var expRes = boundaryExporter.Export();
-            desktopDm.Add(expRes.FirstOrDefault());
+            desktopDm.Add(boundaryExporter.Export().FirstOrDefault());
 
             // Analysis Setup Export
             AnalysisSetupExporter analysisSetupExporter = new AnalysisSetupExporter(_simulationView);
-            var asRes = analysisSetupExporter.Export();
-            desktopDm.Add(asRes.FirstOrDefault());
+            desktopDm.Add(analysisSetupExporter.Export().FirstOrDefault());
 
             // Solution Export
             SolutionExporter solutionExporter = new SolutionExporter(_simulationView, _idManager);
-            var solRes = solutionExporter.Export();
-            desktopDm.Add(solRes.FirstOrDefault());
+            desktopDm.Add(solutionExporter.Export().FirstOrDefault());
 
             File.WriteAllText(aedtFilePath, desktopDm.ToString());
         }

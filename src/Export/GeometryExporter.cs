@@ -108,8 +108,7 @@ namespace Melmedex.Artemis.Proxy.Dalbero.Export
         {
             DesktopBlock geometryBlock = new DesktopBlock("MelmedexGeometryFileData");
             geometryBlock.Add("GeometryFilePath", _satFileName);
-            var ans = new List<Block> { geometryBlock };
-            return ans;
+            return new List<Block> { geometryBlock };
         }
     }
 }

@@ -29,8 +29,7 @@ namespace Melmedex.Artemis.Proxy.Dalbero.Export
             var frequency = new ValueAndUnit { Value = (frequencyStart.Value + frequencyEnd.ConvertToUnit(frequencyStart.Unit).Value) / 2, Unit = frequencyStart.Unit };
             drivenOptions.Add("OpFreq", HfssExportUtilities.ConvertFrequencyUnit(frequency));
 
-            var blocks = new List<Block>() { drivenOptions };
-            return blocks;
+            return new List<Block>() { drivenOptions };
         }
     }
 }

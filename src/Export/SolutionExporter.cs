@@ -56,8 +56,7 @@ namespace Melmedex.Artemis.Proxy.Dalbero.Export
                 solutions.AddDictionary("SourceEntry", terminalEntry);
             }
 
-            var blocks = new List<Block>() { solutions };
-            return blocks;
+            return new List<Block>() { solutions };
         }
     }
 }

@@ -3,7 +3,6 @@ using Melmedex.Artemis.Proxy.Dalbero.Export.Utility;
 using Melmedex.Artemis.Simulation.Contracts.Data.Core.Numeric.Values;
 using Melmedex.Artemis.Simulation.Contracts.Data.Settings.Electromagnetic;
 using Melmedex.Artemis.Simulation.Contracts.Data.Util;
-using Melmedex.Artemis.Simulation.Contracts.Data.Simulation;
 using System;
 using System.Collections.Generic;
 
@@ -12,7 +11,6 @@ namespace Melmedex.Artemis.Proxy.Dalbero.Export
     public class SolverSettingsToHfss : IDesktopDataModelElement
     {
         private ElectromagneticSolverSettings _solverSettings;
-        private ElectromagneticSimulationOptions _simulationOptions;
 
         public SolverSettingsToHfss(ElectromagneticSolverSettings solverSettings)
         {
@@ -23,10 +21,6 @@ namespace Melmedex.Artemis.Proxy.Dalbero.Export
         {
             var setup = new DesktopBlock("Setup1");
             setup.Add("ID", 0);
-            _ = this._solverSettings.PerfectConductivityThreshold;
-            _ = this._solverSettings.Extent;
-            _ = this._solverSettings.MinimumFeatureSize;
-            _ = this._solverSettings.MaxXBoundaryType;
             setup.Add("SetupType", "HfssDriven");
             setup.Add("SolveType", "Single");
             var frequencyStart = this._solverSettings.StartFrequency;

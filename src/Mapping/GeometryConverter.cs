@@ -49,8 +49,8 @@ namespace Melmedex.Artemis.Proxy.Dalbero.Mapping
             }
 
             var vertexCount = faceViews.Sum(f => f.Tessellation.Vertices.Count);
-            result.Dimlist.Add((long)3);
-            result.Dimlist.Add((long)vertexCount / 3);
+            result.Dimlist.Add(3);
+            result.Dimlist.Add(vertexCount / 3);
             result.Length = vertexCount;
             return result;
         }
@@ -71,8 +71,8 @@ namespace Melmedex.Artemis.Proxy.Dalbero.Mapping
                 verticesSeen += face.Tessellation.Vertices.Count / 3;
             }
 
-            result.Dimlist.Add((long)1);
-            result.Dimlist.Add((long)result.Data.Count);
+            result.Dimlist.Add(1);
+            result.Dimlist.Add(result.Data.Count);
             result.Length = result.Data.Count;
             return result;
         }
@@ -117,8 +117,8 @@ namespace Melmedex.Artemis.Proxy.Dalbero.Mapping
             result.Data.AddRange(edge1.Select(x => (long)x));
             result.Data.Add(-1);
             result.Data.AddRange(edge2.Select(x => (long)x));
-            result.Dimlist.Add((long)1);
-            result.Dimlist.Add((long)result.Data.Count);
+            result.Dimlist.Add(1);
+            result.Dimlist.Add(result.Data.Count);
             result.Length = result.Data.Count;
             return result;
         }

@@ -241,9 +241,7 @@ namespace Melmedex.Artemis.Proxy.Dalbero.Post {
 
             private static async Task<IList<double>> GetSParamDataAsync(IDalberoInstance instance, string activeUri, string passiveUri, string sparamName) {
                 var resource = $"{instance.Project.Name}/simulation/ports/s/{GetDalberoId(activeUri)}/{GetDalberoId(passiveUri)}/{sparamName}";
-                var frequencies = await GetDoubleMatricesAsync(instance, resource);
-
-                return frequencies;
+                return await GetDoubleMatricesAsync(instance, resource);
             }
 
             private static async Task<IList<double>> GetFarfieldPlotDataAsync(IDalberoInstance instance, NormalAxis normal, AttributeQuantity quantity, AttributePolarization polarization, AttributeModifier modifier) {
@@ -258,32 +256,24 @@ namespace Melmedex.Artemis.Proxy.Dalbero.Post {
                     resource = $"{instance.ProjectFarfieldAnalysisName}/{normalString}/{quantityString}";
 
                 }
-                var frequencies = await GetDoubleMatricesAsync(instance, resource);
-
-                return frequencies;
+                return await GetDoubleMatricesAsync(instance, resource);
             }
 
             private static async Task<IList<double>> GetSParamFrequenciesAsync(IDalberoInstance instance) {
                 // get port frequency mapping
                 var resource = $"{instance.Project.Name}/simulation/ports/freq";
-                var frequencies = await GetDoubleMatricesAsync(instance, resource);
-
-                return frequencies;
+                return await GetDoubleMatricesAsync(instance, resource);
             }
 
             private static async Task<IList<double>> GetFarfieldPlotFrequenciesAsync(IDalberoInstance instance) {
                 // get port frequency mapping
                 var resource = $"{instance.ProjectFarfieldAnalysisName}/freq";
-                var frequencies = await GetDoubleMatricesAsync(instance, resource);
-
-                return frequencies;
+                return await GetDoubleMatricesAsync(instance, resource);
             }
 
             private static async Task<IList<double>> GetFarfieldPolarAnglesAsync(IDalberoInstance instance) {
                 var resource = $"{instance.ProjectFarfieldAnalysisName}/theta";
-                var frequencies = await GetDoubleMatricesAsync(instance, resource);
-
-                return frequencies;
+                return await GetDoubleMatricesAsync(instance, resource);
             }
 
             private static async Task<IList<double>> GetDoubleMatricesAsync(IDalberoInstance instance, string resource) {
@@ -297,9 +287,7 @@ namespace Melmedex.Artemis.Proxy.Dalbero.Post {
                     chunks.Add(stream.ResponseStream.Current);
                 }
 
-                var response = chunks.Single();
-                var matrix = response.Data;
-                return matrix;
+                return chunks.Single().Data;
             }
 
             private static string GetDalberoId(string uri) {

@@ -38,17 +38,16 @@ namespace Melmedex.Artemis.Proxy.Dalbero.Export.HfssBlock
                     switch (selectedTop)
                     {
                         case IBodyView x:
-                            bodies
-                                ?.Add(x.Reference.Id);
+                            bodies.Add(x.Reference.Id);
                             break;
                         case IFaceView x:
-                            faces?.Add(x.Reference.Id);
+                            faces.Add(x.Reference.Id);
                             break;
                         case IEdgeView x:
-                            edges?.Add(x.Reference.Id);
+                            edges.Add(x.Reference.Id);
                             break;
                         case IVertexView x:
-                            vertices?.Add(x.Reference.Id);
+                            vertices.Add(x.Reference.Id);
                             break;
                     }
                 }

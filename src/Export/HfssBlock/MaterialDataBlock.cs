@@ -44,9 +44,8 @@ namespace Melmedex.Artemis.Proxy.Dalbero.Export.HfssBlock
                 MaterialDefinition materialDefinition = _simulationView.AuxiliaryDefinitions[oAssg.MaterialId]?.BaseDefinition as MaterialDefinition;
                 if(materialDefinition != null)
                 {
-                    var oneObject = "Material";
                     var materialId = _idManager.GetHfssId(materialDefinition.ObjectId);
-                    var materialBlock = new DesktopBlock(oneObject + materialId.ToString());
+                    var materialBlock = new DesktopBlock("Material" + materialId);
                     var forcedModifierList = new List<ThermalModifierData>();
                     IEnumerable<MaterialPropertySet> matSet;
                     switch(oAssg.State)
